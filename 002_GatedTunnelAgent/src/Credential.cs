@@ -1,0 +1,51 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace GatedTunnel.Agent;
+
+/// <summary>
+/// What an enrolment yields: the token that authenticates this install to
+/// the gate, and the uuid sing-box connects with until the token next expires.
+/// </summary>
+public sealed record Credential(
+    [property: JsonPropertyName("access_token")] string AccessToken,
+    [property: JsonPropertyName("vless_uuid")] string VlessUuid,
+    [property: JsonPropertyName("expires_at")] DateTimeOffset ExpiresAt,
+    [property: JsonPropertyName("enrolled_at")] DateTimeOffset EnrolledAt);
+
+/// <summary>
+/// The access credential, stored where only the system and administrators can read it.
+/// </summary>
+public sealed class CredentialStore(string dataDir)
+{
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+
+    public string Path { get; } = System.IO.Path.Combine(dataDir, "credential.json");
+
+    public Credential? Load()
+    {
+        // A missing file means not yet enrolled and yields null. A file that exists but fails to
+        // decode or validate throws instead, so callers can tell absent from corrupt.
+        if (!File.Exists(Path)) return null;
+        var c = JsonSerializer.Deserialize<Credential>(File.ReadAllBytes(Path), Json);
+
+        // Never hand back a malformed token just because the file decoded.
+        return c is not null && GatedTunnel.Core.Ipc.AccessToken.IsValid(c.AccessToken)
+            ? c
+            : throw new InvalidDataException(Path + " does not hold a valid credential");
+    }
+
+    public void Save(Credential c)
+    {
+        if (!GatedTunnel.Core.Ipc.AccessToken.IsValid(c.AccessToken))
+            throw new ArgumentException("refusing to store a malformed access token", nameof(c));
+
+        var tmp = Path + ".tmp";
+        File.WriteAllBytes(tmp, JsonSerializer.SerializeToUtf8Bytes(c, Json));
+        // The temporary file is locked down before the rename, so the credential reaches its final
+        // name with SYSTEM and Administrators access already in place. The move then replaces any
+        // earlier credential whole.
+        DataDir.RestrictToSystem(tmp);
+        File.Move(tmp, Path, overwrite: true);
+    }
+}
