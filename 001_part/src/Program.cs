@@ -34,13 +34,13 @@ internal class Program
         // command.
         switch (positional[0].ToLowerInvariant())
         {
-            case "status": command = Command.Status; break;
+            case "status": command = Command.GetStatus; break;
             case "connect": command = Command.Connect; break;
             case "disconnect": command = Command.Disconnect; break;
-            case "refresh": command = Command.Refresh; break;
+            case "refresh": command = Command.RefreshSubscription; break;
             case "enrol":
             case "enroll": command = Command.Enrol; break;
-            case "check-update": command = Command.CheckUpdate; break;
+            case "check-update": command = Command.CheckForUpdate; break;
             case "apply-update": command = Command.ApplyUpdate; break;
             default:
                 Console.Error.WriteLine(

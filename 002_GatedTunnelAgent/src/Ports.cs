@@ -25,20 +25,13 @@ public interface ISingBoxRunner
     int KillStrays();
 }
 
-/// <summary>Applies the service-owned platform settings for the tunnel.</summary>
-public interface ITunnelPlatform
-{
-    /// <summary>Brings the platform settings for <paramref name="route"/> up.</summary>
-    Task TunnelUpAsync(TunnelRoute route, CancellationToken ct);
-
-    /// <summary>Removes them again.</summary>
-    Task TunnelDownAsync(CancellationToken ct);
-}
+/// <summary>The selector's current member, and the members whose health history is not empty.</summary>
+public sealed record SelectorSnapshot(string? Selected, IReadOnlyList<string> WithHistory);
 
 public interface ISelectorApi
 {
-    /// <summary>The engine's selector state.</summary>
-    Task<SelectorSnapshot> SnapshotAsync(CancellationToken ct);
+    /// <summary>The engine's selector state, or null when the engine does not answer.</summary>
+    Task<SelectorSnapshot?> SnapshotAsync(CancellationToken ct);
 
     /// <summary>Probes <paramref name="url"/> through <paramref name="member"/>.</summary>
     Task<bool> ProbeAsync(string member, string url, TimeSpan timeout, CancellationToken ct);
@@ -94,7 +87,8 @@ public interface IPostUpdateRelaunch
 
 public interface IProfileChecker
 {
-    Task<string> CheckAsync(string path, CancellationToken ct);
+    /// <summary>Null when the profile passes, otherwise why it does not.</summary>
+    Task<string?> CheckAsync(string path, CancellationToken ct);
 }
 
 public interface IUpdateStatus

@@ -4,6 +4,9 @@ using System.Text.Json.Nodes;
 
 namespace GatedTunnel.Agent;
 
+/// <summary>sing-box refused a fetched profile or the run file derived from it.</summary>
+public sealed class ProfileRejectedException(string message) : Exception(message);
+
 /// <summary>
 /// Where fetched profiles live in Agent context, and the risk check a fetched
 /// profile must pass before it replaces the one that is running (ch.08 §19).

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 namespace GatedTunnel.Agent;
 
@@ -30,6 +32,11 @@ public static class SignerPolicy
                 return true;
         return false;
     }
+
+    /// <summary>The lowercase hex SHA-256 of the certificate's SubjectPublicKeyInfo: a renewed
+    /// certificate on the same key keeps its identity, a new key needs a successor entry.</summary>
+    public static string IdentityFromCertificate(X509Certificate2 certificate)
+        => Convert.ToHexString(SHA256.HashData(certificate.PublicKey.ExportSubjectPublicKeyInfo())).ToLowerInvariant();
 
     private static bool Same(string a, string b)
         => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

@@ -153,12 +153,12 @@ public sealed class TunnelManager : IDisposable
     public Status GetStatus() => new(
         _state,
         Enrolled: _cred is not null,
-        Expires: _cred?.ExpiresAt,
-        LastRefresh: _lastRefresh,
+        ExpiresAt: _cred?.ExpiresAt,
+        LastRefreshAt: _lastRefresh,
         LastError: _lastError,
         SingBoxPid: _runner.Pid,
-        UpdateState: Updates?.State ?? UpdateState.None,
-        Version: ServiceInfo.Version,
+        Update: Updates?.State ?? UpdateState.Unavailable,
+        ServiceVersion: ServiceInfo.Version,
         UpdateVersion: Updates?.Version,
         Reconnecting: Reconnecting);
 

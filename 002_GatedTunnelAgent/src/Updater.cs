@@ -117,7 +117,7 @@ public sealed class Updater : IUpdateStatus
         _guiSessions = guiSessions ?? (static () => []);
     }
 
-    public UpdateState State { get; private set; } = UpdateState.Idle;
+    public UpdateState State { get; private set; } = UpdateState.Unavailable;
     public string? Version { get; private set; }
     /// <summary>When the staged installer was verified (UTC).</summary>
     public DateTimeOffset? StagedAt { get; private set; }
@@ -186,7 +186,7 @@ public sealed class Updater : IUpdateStatus
             // was staged earlier.
             if (_ownIdentity is null)
             {
-                State = UpdateState.Idle;
+                State = UpdateState.Unavailable;
                 throw Fail("this build is unsigned, so it cannot verify an update; updates are disabled");
             }
 
@@ -210,7 +210,7 @@ public sealed class Updater : IUpdateStatus
                 // A withdrawn release deletes anything staged. Clearing _downloadDueAt forces a
                 // fresh delay to be drawn if a version reappears.
                 Discard();
-                State = UpdateState.Idle;
+                State = UpdateState.Unavailable;
                 LastError = null;
                 _downloadDueAt = null;
                 _log.LogInformation("no release is published (or none for this rollout bucket yet)");
@@ -342,7 +342,7 @@ public sealed class Updater : IUpdateStatus
                 // Only a rejected file is deleted. Other failures keep the staged installer for a
                 // later retry.
                 Discard();
-                State = UpdateState.Idle;
+                State = UpdateState.Unavailable;
                 throw;
             }
 
@@ -469,7 +469,7 @@ public sealed class Updater : IUpdateStatus
         TryDelete(StagedPath + ".part");
         if (State == UpdateState.Staged)
         {
-            State = UpdateState.Idle;
+            State = UpdateState.Unavailable;
         }
         Version = null;
         _stagedSha = null;

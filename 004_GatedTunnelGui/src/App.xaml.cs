@@ -14,8 +14,8 @@ public partial class App : Application
 {
     static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
 
-    const string InstanceMutexName = @"Local\VellaLio.Gui";
-    const string ShowEventName = @"Local\VellaLio.Gui.Show";
+    const string InstanceMutexName = GatedTunnel.Core.Brand.InstanceMutex;
+    const string ShowEventName = GatedTunnel.Core.Brand.ShowEvent;
 
     Mutex? _instance;
     EventWaitHandle? _show;
@@ -198,7 +198,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Tray callback, hence async void. Any state other than Down or Up (for example one in
+    /// Tray callback, hence async void. Any state other than Disconnected or Connected (for example one in
     /// transition) does nothing.
     /// </summary>
     async void ToggleTunnel()
@@ -206,8 +206,8 @@ public partial class App : Application
         var state = _session?.Status?.State;
         var command = state switch
         {
-            TunnelState.Down => Command.Up,
-            TunnelState.Up   => Command.Down,
+            TunnelState.Disconnected => Command.Connect,
+            TunnelState.Connected   => Command.Disconnect,
             _ => (Command?)null,
         };
         if (command is { } cmd)

@@ -233,8 +233,8 @@ public partial class MainWindow : Window
         var state = _session.Status?.State;
         var command = state switch
         {
-            TunnelState.Down => Command.Up,
-            TunnelState.Up   => Command.Down,
+            TunnelState.Disconnected => Command.Connect,
+            TunnelState.Connected   => Command.Disconnect,
             _ => (Command?)null,
         };
         if (command is { } cmd)
@@ -246,9 +246,9 @@ public partial class MainWindow : Window
     async void ConnectAnyway_Click(object sender, RoutedEventArgs e)
     {
         // Acts only from Down. Any other state ignores the click.
-        if (_session.Status?.State == TunnelState.Down)
+        if (_session.Status?.State == TunnelState.Disconnected)
         {
-            await _session.RunAsync(Command.Up);
+            await _session.RunAsync(Command.Connect);
         }
     }
 

@@ -52,9 +52,9 @@ public static class Presenter
         // The last element is the enrol action's label, shown only when not busy. Transitional
         // states disable the primary button whatever busy says.
         var (headline, detail, tone, primary, primaryEnabled, ins) = s.State switch {
-            TunnelState.Stopped
+            TunnelState.NotEnrolled
                 => ("Setting up", "Preparing your access. This happens automatically and may take a moment.", Tone.Busy, "Connect", false, "Try again now"),
-            TunnelState.Initialising
+            TunnelState.Enrolling
                 => ("Setting up…", "Preparing your access.", Tone.Busy, "Connect", false, null),
             TunnelState.Disconnected when s.Reconnecting
                 => ("Reconnecting…", "Connection lost. Reconnecting automatically. Press Disconnect to stop.", Tone.Busy, "Disconnect", ready, null),
@@ -66,7 +66,7 @@ public static class Presenter
             TunnelState.Connected
                 => ("Connected", Capitalize("your Dallefen sites") + " are reachable." + Environment.NewLine
                     + "All other sites work as they normally would.", Tone.Good, "Disconnect", ready, null),
-            TunnelState.EnrolmentExpired
+            TunnelState.AccessEnded
                 => ("Your access has ended", "Your access expired after a long time offline. New access is being set up automatically.", Tone.Bad, "Connect", false, "Enrol again"),
             _ => ("Unknown", "The service reported a state this app does not know.", Tone.Bad, "Connect", false, null),
         };
@@ -98,7 +98,7 @@ public static class Presenter
         var error = notice ?? s.LastError;
         // A ready update is announced even while busy, but applying it is offered only when not
         // busy.
-        var updateReady = s.Update == UpdateState.Ready;
+        var updateReady = s.Update == UpdateState.Staged;
         return new View(headline, detail, tone,
             primary,
             primaryEnabled,

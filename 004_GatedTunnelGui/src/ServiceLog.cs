@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using GatedTunnel.Core;
 
 namespace GatedTunnel.Gui;
 
@@ -10,7 +11,7 @@ public static class ServiceLog
     // The same directory the service writes into: it is the only place the text can
     // be at hand when the service itself is the thing that is broken.
     public static string LogsDir() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VellaLio", "logs");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Brand.DataDirName, "logs");
 
     public static string DefaultPath() => Path.Combine(LogsDir(), "service.log");
 
@@ -51,7 +52,7 @@ public static class ServiceLog
     /// by time.
     /// </summary>
     public static string ExportZipName(DateTime now) =>
-        "vellalio-logs-" + now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".zip";
+        Brand.LogExportPrefix + now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".zip";
 
     public static int ExportZip(string logsDir, string destPath)
     {

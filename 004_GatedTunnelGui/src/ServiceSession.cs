@@ -30,7 +30,7 @@ public sealed class ServiceSession
     {
         try
         {
-            var response = await PipeClient.SendAsync(Command.Status);
+            var response = await PipeClient.SendAsync(Command.GetStatus);
             Apply(response);
         }
         catch (ServiceUnavailableException)

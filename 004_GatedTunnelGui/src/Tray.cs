@@ -4,14 +4,6 @@ using System.Windows.Media.Imaging;
 
 namespace GatedTunnel.Gui;
 
-public enum Tone
-{
-    Neutral,
-    Good,
-    Busy,
-    Bad,
-}
-
 // A notify icon on a hidden window: one icon, one popup menu, nothing else.
 public sealed class TrayIcon : IDisposable
 {
@@ -311,7 +303,7 @@ internal static class IconFactory
     public static nint FromIcoResource(string name, int size)
     {
         var stream = System.Windows.Application.GetResourceStream(
-            new Uri("/VellaLio;component/assets/" + name, UriKind.Relative))
+            new Uri("/" + GatedTunnel.Core.Brand.GuiAssembly + ";component/assets/" + name, UriKind.Relative))
             ?? throw new InvalidOperationException("missing icon resource: " + name);
         using var s = stream.Stream;
         var decoder = new IconBitmapDecoder(s, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
@@ -330,7 +322,7 @@ internal static class IconFactory
     public static nint FromResource(string name)
     {
         var stream = System.Windows.Application.GetResourceStream(
-            new Uri("/VellaLio;component/assets/" + name, UriKind.Relative))
+            new Uri("/" + GatedTunnel.Core.Brand.GuiAssembly + ";component/assets/" + name, UriKind.Relative))
             ?? throw new InvalidOperationException("missing tray resource: " + name);
         using var s = stream.Stream;
         var decoder = BitmapDecoder.Create(s, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
