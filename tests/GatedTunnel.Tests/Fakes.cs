@@ -64,6 +64,6 @@ public sealed class FakeChecker : IProfileChecker
 
 public sealed class Clock
 {
-    public DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
+    public DateTimeOffset Now = DateTimeOffset.UtcNow;
     public void Advance(TimeSpan by) => Now += by;
 }
