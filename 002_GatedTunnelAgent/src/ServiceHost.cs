@@ -30,7 +30,8 @@ public static class ServiceHost
         services.AddSingleton(sp => new TunnelManager(
             sp.GetRequiredService<IMachineApi>(), new CredentialStore(dataDir), new ProfileStore(dataDir, new SingBoxChecker(singBox)),
             sp.GetRequiredService<ISingBoxRunner>(), dataDir, sp.GetRequiredService<ILogger<TunnelManager>>(),
-            selectorApi: (port, secret) => new ClashApi(port, secret)));
+            selectorApi: (port, secret) => new ClashApi(port, secret),
+            platform: OperatingSystem.IsMacOS() ? new MacTunnelPlatform() : null));
         services.AddSingleton(sp =>
         {
             var updater = new Updater(sp.GetRequiredService<IMachineApi>(), dataDir, installer, installer,
