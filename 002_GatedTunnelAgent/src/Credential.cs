@@ -41,11 +41,10 @@ public sealed class CredentialStore(string dataDir)
             throw new ArgumentException("refusing to store a malformed access token", nameof(c));
 
         var tmp = Path + ".tmp";
-        File.WriteAllBytes(tmp, JsonSerializer.SerializeToUtf8Bytes(c, Json));
-        // The temporary file is locked down before the rename, so the credential reaches its final
-        // name with SYSTEM and Administrators access already in place. The move then replaces any
-        // earlier credential whole.
-        DataDir.RestrictToSystem(tmp);
+        // The temporary file is created locked down, before the token is written into it, so the
+        // credential is never readable by anyone but SYSTEM and Administrators. The move then
+        // replaces any earlier credential whole.
+        DataDir.WriteRestricted(tmp, JsonSerializer.SerializeToUtf8Bytes(c, Json));
         File.Move(tmp, Path, overwrite: true);
     }
 }

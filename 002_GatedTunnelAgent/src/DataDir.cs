@@ -145,6 +145,33 @@ public static class DataDir
     }
 
     /// <summary>
+    /// Writes a file that is locked as <see cref="RestrictToSystem"/> locks one from the moment it
+    /// exists, so no other account can open it while the secret goes in. A copy left by an earlier
+    /// run is removed first, since a file that already exists keeps the access it had.
+    /// </summary>
+    public static void WriteRestricted(string path, byte[] bytes)
+    {
+        File.Delete(path);
+        using var file = OperatingSystem.IsWindows()
+            ? new FileInfo(path).Create(FileMode.CreateNew, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, SystemOnlyFile())
+            : new FileStream(path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = Posix.File600 });
+        file.Write(bytes);
+    }
+
+    /// <summary>The DACL <see cref="RestrictToSystem"/> gives a file, for a file created with it.</summary>
+    [SupportedOSPlatform("windows")]
+    private static FileSecurity SystemOnlyFile()
+    {
+        var acl = new FileSecurity();
+        acl.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        acl.AddAccessRule(new FileSystemAccessRule(
+            Sid(WellKnownSidType.LocalSystemSid), FileSystemRights.FullControl, AccessControlType.Allow));
+        acl.AddAccessRule(new FileSystemAccessRule(
+            Sid(WellKnownSidType.BuiltinAdministratorsSid), FileSystemRights.FullControl, AccessControlType.Allow));
+        return acl;
+    }
+
+    /// <summary>
     /// True when a non-administrative account can modify entries here. <see cref="Ensure"/>
     /// grants such accounts read only, so anything this finds was put there by something
     /// else—which is what a planted directory looks like.

@@ -837,9 +837,21 @@ public sealed class TunnelManager : IDisposable
         // profile with no TUN adapter has nothing to wait for, and there the grace period is what
         // separates a startup error from a running tunnel.
         var tun = _profiles.TunIPv4();
-        var ok = tun is null
-            ? await NoTunGraceAsync(ct)
-            : await _runner.WaitForTunAsync(tun, _opt.TunWait, ct);
+        bool ok;
+        try
+        {
+            ok = tun is null
+                ? await NoTunGraceAsync(ct)
+                : await _runner.WaitForTunAsync(tun, _opt.TunWait, ct);
+        }
+        catch (OperationCanceledException)
+        {
+            // A connect called off mid-wait leaves nothing half up: the runner is stopped with a
+            // token of its own, since ct is already cancelled.
+            await StopRunnerAsync(CancellationToken.None);
+            _state = TunnelState.Disconnected;
+            throw;
+        }
 
         // Checked even when the wait succeeded: the process can raise the adapter and still exit
         // before this point.
@@ -863,7 +875,13 @@ public sealed class TunnelManager : IDisposable
             // A TUN-less profile passes an empty address.
             await _platform.TunnelUpAsync(new TunnelRoute(tun ?? string.Empty, _profiles.ProxiedDomains()), ct);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (OperationCanceledException)
+        {
+            await StopRunnerAsync(CancellationToken.None);
+            _state = TunnelState.Disconnected;
+            throw;
+        }
+        catch (Exception ex)
         {
             await StopRunnerAsync(ct);
             _state = TunnelState.Disconnected;

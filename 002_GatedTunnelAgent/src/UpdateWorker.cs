@@ -42,9 +42,10 @@ public sealed class UpdateWorker(Updater updater, TunnelManager tunnel, UpdaterO
             {
                 return;
             }
-            catch (Exception e) when (e is not OperationCanceledException)
+            catch (Exception e)
             {
-                // The updater has already recorded why; the next due check tries again.
+                // The updater has already recorded why; the next due check tries again. A request
+                // that timed out lands here too, since only the host's own cancellation ends the loop.
                 log.LogWarning("update: {Error}", e.Message);
             }
         }

@@ -473,6 +473,7 @@ public sealed class Updater : IUpdateStatus
         }
         Version = null;
         _stagedSha = null;
+        StagedAt = null;
     }
 
     static void TryDelete(string path)

@@ -49,7 +49,8 @@ public sealed class FakeRunner : ISingBoxRunner
     }
 
     public Task StopAsync(CancellationToken ct) { if (Pid is { } p) { Pid = null; Exited?.Invoke(p, 137); } return Task.CompletedTask; }
-    public Task<bool> WaitForTunAsync(string ipv4, TimeSpan timeout, CancellationToken ct) => Task.FromResult(TunComes);
+    public Task<bool> WaitForTunAsync(string ipv4, TimeSpan timeout, CancellationToken ct) =>
+        ct.IsCancellationRequested ? Task.FromCanceled<bool>(ct) : Task.FromResult(TunComes);
     public int KillStrays() => 0;
 
     /// <summary>The process ends on its own.</summary>

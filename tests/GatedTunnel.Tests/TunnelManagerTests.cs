@@ -134,6 +134,15 @@ public class TunnelManagerTests
         _runner.TunComes = false;
         Assert.StartsWith("the TUN adapter did not come up", (await Assert.ThrowsAsync<InvalidOperationException>(() => tm.ConnectAsync(default))).Message);
         Assert.Equal((TunnelState.Disconnected, (int?)null), (tm.State, _runner.Pid));
+
+        // Called off while waiting for the TUN: nothing is left running, and the next connect goes ahead.
+        _runner.TunComes = true;
+        using var cts = new CancellationTokenSource();
+        _checker.Verdict = _ => { cts.Cancel(); return null; };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => tm.ConnectAsync(cts.Token));
+        Assert.Equal((TunnelState.Disconnected, (int?)null), (tm.State, _runner.Pid));
+        await tm.ConnectAsync(default);
+        Assert.Equal(TunnelState.Connected, tm.State);
     }
 
     [Fact]

@@ -133,4 +133,21 @@ public class UpdaterTests
         Assert.False(u.AutoApplyDue(_clock.Now.AddMinutes(59)));
         Assert.True(u.AutoApplyDue(_clock.Now.AddHours(1)));
     }
+
+    /// <summary>The worker's first tick is a minute in, so this takes a minute.</summary>
+    [Fact]
+    public async Task ThePeriodicWorkerOutlivesACheckThatTimesOut()
+    {
+        var checks = 0;
+        _api.Feed = () => { checks++; throw new TaskCanceledException("the request timed out"); };
+        var tunnel = new TunnelManager(_api, new CredentialStore(_dir), new ProfileStore(_dir, new FakeChecker()), new FakeRunner(), _dir,
+            NullLogger<TunnelManager>.Instance);
+        using var worker = new UpdateWorker(Make(), tunnel, new UpdaterOptions { FirstCheckDelay = TimeSpan.Zero, FirstCheckJitterMax = TimeSpan.Zero },
+            NullLogger<UpdateWorker>.Instance);
+        await worker.StartAsync(default);
+        for (var i = 0; i < 900 && checks == 0; i++) await Task.Delay(100);
+        await Task.Delay(500);
+        Assert.Equal((1, false), (checks, worker.ExecuteTask!.IsCompleted));
+        await worker.StopAsync(default);
+    }
 }
