@@ -31,9 +31,11 @@ public sealed class DynamicStore : IDisposable
     private static extern nint SCDynamicStoreCreate(nint allocator, nint name, nint callout, nint context);
 
     [DllImport(Lib)]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool SCDynamicStoreSetValue(nint store, nint key, nint value);
 
     [DllImport(Lib)]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool SCDynamicStoreRemoveValue(nint store, nint key);
 
     [DllImport(Lib)]

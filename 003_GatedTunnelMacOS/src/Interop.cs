@@ -42,6 +42,7 @@ public static class CF
     public static extern nint CFStringCreateWithCString(nint allocator, byte[] cString, uint encoding);
 
     [DllImport(Lib)]
+    [return: MarshalAs(UnmanagedType.U1)]
     public static extern unsafe bool CFStringGetCString(nint str, byte* buffer, nint bufferSize, uint encoding);
 
     [DllImport(Lib)]
