@@ -163,7 +163,11 @@ public partial class App : Application
         catch (Exception ex)
             when (ex is Win32Exception or InvalidOperationException or IOException or ApplicationException)
         {
-            // The new copy could not be started; keep this one running.
+            // The new copy could not be started; keep this one running as it was: the
+            // single-instance mutex taken back, and polling on, so a later poll can try again.
+            _instance ??= new Mutex(true, InstanceMutexName, out _);
+            _restarting = false;
+            _poll?.Start();
             return;
         }
         // Reached only when Process.Start did not throw.

@@ -331,7 +331,7 @@ internal static class IconFactory
 
     private static nint FromBitmap(BitmapSource src)
     {
-        var bgra = new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Pbgra32, null, 0);
+        var bgra = new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         var w = bgra.PixelWidth;
         var h = bgra.PixelHeight;
         // Four bytes per pixel, so a 24-pixel icon has 96-byte rows and 2304 bytes in all.
