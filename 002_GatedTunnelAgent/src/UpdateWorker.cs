@@ -44,8 +44,9 @@ public sealed class UpdateWorker(Updater updater, TunnelManager tunnel, UpdaterO
             }
             catch (Exception e)
             {
-                // The updater has already recorded why; the next due check tries again. A request
-                // that timed out lands here too, since only the host's own cancellation ends the loop.
+                // The updater has recorded why where it could; this line also covers a request that
+                // timed out. Only the host's own cancellation, above, ends the loop: the next due
+                // check tries again.
                 log.LogWarning("update: {Error}", e.Message);
             }
         }
