@@ -2,12 +2,13 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using GatedTunnel.Core;
 
 namespace GatedTunnel.Agent;
 
 public static class DataDir
 {
-    public const string DirName = "DallefenConnect";
+    public const string DirName = Brand.DataDirName;
 
     /// State here outlives the per-user cache directory and reaches every logged-in user.
     public static string Default() => OperatingSystem.IsMacOS()
@@ -95,7 +96,7 @@ public static class DataDir
         if (!OperatingSystem.IsWindows())
         {
             // Mode 700 is owner only, which is root once Ensure has run Own as root.
-            File.SetUnixFileMode(dir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            File.SetUnixFileMode(dir, Posix.Dir700);
             return;
         }
         var di = new DirectoryInfo(dir);
@@ -125,7 +126,7 @@ public static class DataDir
         if (!OperatingSystem.IsWindows())
         {
             // Mode 600 gives owner read and write, no execute, and nothing for group or others.
-            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            File.SetUnixFileMode(path, Posix.File600);
             return;
         }
 

@@ -1,3 +1,4 @@
+using GatedTunnel.Core;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -18,7 +19,7 @@ public sealed class TunnelWorker(TunnelWorker.Settings settings,
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
         log.LogInformation("{Product} service {Version} starting; data in {DataDir}",
-            "DallefenConnect",
+            Brand.Product,
             ServiceInfo.Version, settings.DataDir);
 
         // Everything below stands on the assumption that DataDir is writable only by the

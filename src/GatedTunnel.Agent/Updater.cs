@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using GatedTunnel.Core;
 using GatedTunnel.Core.Ipc;
 using Microsoft.Extensions.Logging;
 
@@ -35,7 +36,7 @@ public sealed class UpdaterOptions
     public TimeSpan ApplyWhileConnectedAfter { get; init; } = TimeSpan.FromHours(24);
 
     /// <summary>The installer's file name.</summary>
-    public string InstallerFileName { get; init; } = "DallefenConnect-Setup.msi";
+    public string InstallerFileName { get; init; } = Brand.InstallerFileName;
 }
 
 /// <summary>The feed offered something this service will not download or install.</summary>
@@ -49,7 +50,7 @@ public sealed class UpdateRejectedException(string message) : Exception(message)
 public sealed class Updater : IUpdateStatus
 {
     /// <summary>What the installer is saved as in the data directory's update folder.</summary>
-    public const string InstallerFileName = "DallefenConnect-Setup.msi";
+    public const string InstallerFileName = Brand.InstallerFileName;
 
     readonly IMachineApi _api;
     readonly string _dataDir;

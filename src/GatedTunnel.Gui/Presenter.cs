@@ -3,6 +3,7 @@ namespace GatedTunnel.Gui;
 using System;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using GatedTunnel.Core;
 using GatedTunnel.Core.Ipc;
 
 /// <summary>
@@ -59,12 +60,12 @@ public static class Presenter
             TunnelState.Disconnected when s.Reconnecting
                 => ("Reconnecting…", "Connection lost. Reconnecting automatically. Press Disconnect to stop.", Tone.Busy, "Disconnect", ready, null),
             TunnelState.Disconnected
-                => ("Disconnected", "Connect to reach your Dallefen sites." + Environment.NewLine
+                => ("Disconnected", $"Connect to reach {Brand.SitesNoun}." + Environment.NewLine
                     + "All other sites work as they normally would.", Tone.Neutral, "Connect", ready, null),
             TunnelState.Connecting
                 => ("Connecting…", "Starting the tunnel.", Tone.Busy, "Connect", false, null),
             TunnelState.Connected
-                => ("Connected", Capitalize("your Dallefen sites") + " are reachable." + Environment.NewLine
+                => ("Connected", Capitalize(Brand.SitesNoun) + " are reachable." + Environment.NewLine
                     + "All other sites work as they normally would.", Tone.Good, "Disconnect", ready, null),
             TunnelState.AccessEnded
                 => ("Your access has ended", "Your access expired after a long time offline. New access is being set up automatically.", Tone.Bad, "Connect", false, "Enrol again"),
@@ -89,7 +90,7 @@ public static class Presenter
                 primaryEnabled = false;
                 connectAnyway = ready;
             } else if (s.State is TunnelState.Connecting or TunnelState.Connected) {
-                warning = $"{otherVpn} is also running. If your Dallefen sites stop loading, turn {otherVpn} off. VellaLio doesn't work alongside other VPNs.";
+                warning = $"{otherVpn} is also running. If {Brand.SitesNoun} stop loading, turn {otherVpn} off. VellaLio doesn't work alongside other VPNs.";
             }
         }
 
