@@ -9,7 +9,7 @@ public sealed class ProfileRejectedException(string message) : Exception(message
 
 /// <summary>
 /// Where fetched profiles live in Agent context, and the risk check a fetched
-/// profile must pass before it replaces the one that is running (ch.08 §19).
+/// profile must pass before it replaces the one that is running.
 /// </summary>
 public sealed class ProfileStore
 {
@@ -44,7 +44,7 @@ public sealed class ProfileStore
         ? File.ReadAllText(ETagPath).Trim() is { Length: > 0 } v ? v : null
         : null;
 
-    /// <summary>Record a poll that found nothing new: the file is as fresh as it gets (ch.08 §21).</summary>
+    /// <summary>Record a poll that found nothing new: the file is as fresh as it gets.</summary>
     public void MarkFresh()
     {
         if (HasConfig) File.SetLastWriteTimeUtc(ConfigPath, DateTime.UtcNow);
@@ -78,7 +78,7 @@ public sealed class ProfileStore
         // the timestamp changes, so InstalledAt reads as the last poll that confirmed it.
         if (HasConfig && (await File.ReadAllBytesAsync(ConfigPath, ct).ConfigureAwait(false)).AsSpan().SequenceEqual(profile))
         {
-            File.SetLastWriteTimeUtc(ConfigPath, DateTime.UtcNow);  // it was still valid at this instant (ch.08 §12)
+            File.SetLastWriteTimeUtc(ConfigPath, DateTime.UtcNow);  // it was still valid at this instant
             return ProfileInstall.Unchanged;
         }
 
@@ -107,10 +107,10 @@ public sealed class ProfileStore
 
     /// <summary>
     /// What is actually handed to sing-box: <see cref="RunPath"/>, a copy of
-    /// config.json with the run-time fact (ch.04) — a fresh Clash control
+    /// config.json with the run-time fact — a fresh Clash control
     /// endpoint — merged in. config.json itself stays
-    /// exactly what the portal published, so ch.08 §19 ("the one on disk is
-    /// byte-identical to the one a human reviewed") still holds.
+    /// exactly what the portal published, so the one on disk is still
+    /// byte-identical to the one a human reviewed.
     /// </summary>
     public string RunPath { get; }
 
@@ -147,7 +147,7 @@ public sealed class ProfileStore
 
     /// <summary>
     /// The set of "domain or its subdomains" entries the running profile proxies,
-    /// exactly as the portal put them in config.json — the others are the ones ch.08 §25's arrangement catches DNS for.
+    /// exactly as the portal put them in config.json — the others are the ones the tunnel's DNS arrangement catches DNS for.
     /// </summary>
     public IReadOnlyList<string> ProxiedDomains()
     {
@@ -170,7 +170,7 @@ public sealed class ProfileStore
 
     /// <summary>
     /// The client UUID of the VLESS outbound in a signed profile — what the
-    /// portal's proxy listener (ch.09) gives its SOCKS5 side in exchange for the
+    /// portal's proxy listener gives its SOCKS5 side in exchange for the
     /// Client Token, so the TCP it proxies is the same client as the tunnel.
     /// <c>null</c> when the profile has no VLESS outbound.
     /// </summary>

@@ -3,26 +3,18 @@ using System.Text.Json;
 namespace GatedTunnel.Agent;
 
 /// <summary>
-/// The persisted "these interactive sessions' captains were running and must be
-/// brought back after the update" marker (design doc ch.18 tier 3/4 — the
-/// bootstrap reads and consumes it after the new installation is verified,
-/// ch.08b §15).
+/// The persisted "the GUI was running in these interactive sessions and must be
+/// brought back after the update" marker.
 ///
 /// <para>
-/// It lives under the update base (<c>Update</c> in Common), not under
-/// <c>ProgramData\Agent\run</c>: swapping the runtime installations replaces the
-/// whole Agent tree, the marker included, so it has to sit beside them — the
-/// same reason the App-side share (ch.08b §15.2.1-4) does.
+/// It lives in the update folder of the data directory (<see cref="DataDir.Update"/>),
+/// not beside the installed binaries, which the installer replaces.
 /// </para>
 ///
 /// <para>
-/// Written by the Windows Agent on <c>POST /v1/claim/sessions/close-for-update</c>
-/// just before its own exit, taken by the bootstrap (<c>read-marker</c>, then
-/// <c>clear</c>). <c>runa.py</c> has no writing side in the text basis's mode-A
-/// arrangement — it never holds a captain.
+/// Written by <see cref="Updater.ApplyAsync"/> just before it hands the installer over,
+/// taken by <see cref="GuiRelaunch"/> once the new service has started.
 /// </para>
-///
-/// <para>Design: docs/08b-running-the-rebuild.md , item 9.6 (resolved) Part 8.</para>
 /// </summary>
 public static class RelaunchMarker
 {
@@ -34,7 +26,7 @@ public static class RelaunchMarker
         Path.Combine(DataDir.Update(dataDir), MarkerName);
 
     /// <summary>
-    /// Persists the session ids whose captains must be relaunched. An empty set
+    /// Persists the session ids whose GUI must be relaunched. An empty set
     /// removes the marker — "nothing to relaunch" is what must survive the next
     /// update, not an empty file.
     /// </summary>
@@ -49,9 +41,7 @@ public static class RelaunchMarker
     }
 
     /// <summary>
-    /// Takes the marker: reads and deletes it. The write-then-read across a
-    /// process boundary rides on the serialised update pipeline — same
-    /// convention as the pending-version marker.
+    /// Takes the marker: reads and deletes it.
     /// </summary>
     public static int[] TakeMarker(string dataDir)
     {
@@ -70,7 +60,7 @@ public static class RelaunchMarker
             when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             // The next update run proceeds anyway; a torn marker loses one
-            // relaunch attempt, never the update (ch.08b item 9.6 I).
+            // relaunch attempt, never the update.
             return [];
         }
     }

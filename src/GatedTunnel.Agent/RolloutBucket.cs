@@ -1,8 +1,7 @@
 namespace GatedTunnel.Agent;
 
 /// <summary>
-/// This machine's stable rung on the update rollout ladder (design doc ch.09b
-/// Part 4, ch.10a Part 1): a number from 0 to 99, fixed for the life of the
+/// This machine's stable rung on the update rollout ladder: a number from 0 to 99, fixed for the life of the
 /// machine — the client counterpart of the Client API's attempt-bucket roll.
 /// A release's canary percentage gates a machine whose bucket is at or above it.
 ///

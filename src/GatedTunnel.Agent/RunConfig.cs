@@ -5,27 +5,27 @@ using System.Text.Json.Nodes;
 namespace GatedTunnel.Agent;
 
 /// <summary>
-/// The run-time side of config.json (design doc ch.04): the file the portal
+/// The run-time side of config.json: the file the portal
 /// publishes is inert — it opens no Clash control endpoint, because that is a
 /// property of this machine, chosen when its
 /// sing-box runs. The Agent therefore never hands config.json itself to
-/// sing-box: it reads it (selector discovery, ch.08 §12; the managed domain
-/// set, ch.08 §25), and what sing-box runs is that same file with these
-/// machine-local facts merged in, at a copy of its own (ch.10 §3).
+/// sing-box: it reads it (selector discovery; the managed domain
+/// set), and what sing-box runs is that same file with these
+/// machine-local facts merged in, at a copy of its own.
 /// </summary>
 public static class RunConfig
 {
-    /// <summary>The selector tag the Client profile gives its fastest-of group (ch.04 §6.6).</summary>
+    /// <summary>The selector tag the Client profile gives its fastest-of group.</summary>
     public const string SelectorTag = "proxy";
 
     /// <summary>
     /// The run-time copy handed to sing-box: the published file as-is, plus
-    /// (ch.08 §25) — the Clash control endpoint this machine allows the process
+    /// the Clash control endpoint this machine allows the process
     /// to listen on and the secret the Agent authenticates its switcher requests
     /// with. The TUN device named in the file is used as published.
     /// <para>
     /// The copy exists because config.json stays exactly the signed, uploaded
-    /// bytes — ch.08 §19's custody claim — and local knowledge has to reach
+    /// bytes, and local knowledge has to reach
     /// sing-box some other way, so it is merged into a file of its own.
     /// </para>
     /// </summary>
@@ -82,7 +82,7 @@ public static class RunConfig
     /// <summary>
     /// The "domain or its subdomains" entries the profile proxies: the
     /// <c>domain_suffix</c> of every rule that routes to the <c>proxy</c>
-    /// selector (ch.08 §25). Other selectors and the catch-all are not
+    /// selector. Other selectors and the catch-all are not
     /// domain matchers and are skipped.
     /// </summary>
     public static IReadOnlyList<string> ReadProxiedDomains(byte[] profile)
@@ -114,7 +114,7 @@ public static class RunConfig
 
     /// <summary>
     /// Normalises one <c>domain_suffix</c> entry the way sing-box's own matcher
-    /// sees it (ch.08 §25's DNS arrangement duplicates that matcher):
+    /// sees it (the DNS arrangement duplicates that matcher):
     /// trimmed, a leading dot dropped, lower-cased, first occurrence kept.
     /// </summary>
     internal static void Add(List<string> into, string? value)
@@ -127,8 +127,7 @@ public static class RunConfig
 
     /// <summary>
     /// The probe URL and member list that decide whether the running profile
-    /// carries the fastest-of arrangement at all (ch.08 §12, proved in spike 13;
-    /// ch.04 §6.6):
+    /// carries the fastest-of arrangement at all:
     /// the <c>urltest</c> outbound that both serves the route rule and names the
     /// selector, and the members its groups may choose from.
     /// <c>null</c> when the profile has no such group — a profile may legitimately

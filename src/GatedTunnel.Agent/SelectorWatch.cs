@@ -10,8 +10,8 @@ public sealed class SelectorWatchOptions
     /// <summary>
     /// The wait after the first sweep, and the floor every sweep's wait is
     /// inflated above. Generous by design: gated connectivity returns only when
-    /// the portal has published something the ceremony confirmed it should
-    /// (ch.08 §25), so spending the Client API's connect budget on silence is
+    /// the portal has published something the ceremony confirmed it should,
+    /// so spending the Client API's connect budget on silence is
     /// not something an idle Workstation does.
     /// </summary>
     public TimeSpan SweepSpacingMin { get; init; } = TimeSpan.FromSeconds(15);
@@ -23,14 +23,14 @@ public sealed class SelectorWatchOptions
 
 /// <summary>
 /// What runs "when the connection goes": watches the one the <c>proxy</c>
-/// selector is actually using (ch.08 §25). Whether a connection is gone is
+/// selector is actually using. Whether a connection is gone is
 /// answered by sing-box's own outbound history (<c>GET /proxies/proxy</c>'s
 /// <c>history</c>, measured on the pinned 1.13.11) — the one health observation
-/// present in every build whether or not its balancer is embedded, the
-/// counterpart of factual rule 18 (<c>last_healthcheck</c> is expected to stay
+/// present in every build whether or not its balancer is embedded
+/// (<c>last_healthcheck</c> is expected to stay
 /// empty on a legacy build). "No fresh result" is a
 /// failed connection, and re-probing every member re-elects the fastest among
-/// the servers that still answer (ch.04 §6.6, the design behind tier 5). No
+/// the servers that still answer. No
 /// other trigger exists: an idle Workstation discovers a dead connection when
 /// it next uses one, and a spacing governs the sweeps that verify.
 /// </summary>
@@ -62,7 +62,7 @@ public sealed class SelectorWatch
         _nextRefresh = DateTimeOffset.MinValue;
     }
 
-    /// <summary>Sweeps performed since start (spine/tests assert the guard here).</summary>
+    /// <summary>Sweeps performed since start.</summary>
     public int Sweeps { get; private set; }
 
     /// <summary>Subscription refreshes requested since start, when the whole selector has gone quiet.</summary>
@@ -103,7 +103,7 @@ public sealed class SelectorWatch
         if (snapshot is null) return false;   // sing-box not reachable yet — not our failure to react to
         Selected = snapshot.Selected;
 
-        // Not ours to act on (ch.08 §12): nothing usable selected, or the
+        // Not ours to act on: nothing usable selected, or the
         // selector was repointed outside the group the published profile
         // described — re-probing a foreign choice would fight whoever chose it.
         if (snapshot.Selected is null || !_selector.Members.Contains(snapshot.Selected, StringComparer.Ordinal))
@@ -145,8 +145,7 @@ public sealed class SelectorWatch
         // the literal "select the lowest delay record on the urltest outbound"
         // (its selector_urltest.go) — selects accordingly: nothing is told.
         // This is enough when one member failed while others were fast. When
-        // every member fails together (spike 13: the ported Windows client
-        // certificate drained full sweeps alike) the records are all failures
+        // every member fails together the records are all failures
         // and there is no honest winner, and the fastest of
         // dead servers still wins on arithmetic. So the spacing grows with each
         // consecutive sweep, and the selected member recovering resets it.
@@ -166,7 +165,7 @@ public sealed class SelectorWatch
         // window for as long as the selector stays empty — a firewalled
         // Workstation otherwise sweeps forever while the portal already holds
         // a working fleet it could have published. One race-free step: the
-        // share URL a member derived from (ch.08 §25.6.2), an ordinary poll; a
+        // share URL a member derived from, an ordinary poll; a
         // signed imperative is declined where it cannot be checked.
         if (_refresh is null || _now() < _nextRefresh) return;
         // The window is claimed before awaiting, so a slow or throwing refresh still counts
@@ -178,13 +177,12 @@ public sealed class SelectorWatch
     }
 
     /// <summary>
-    /// The wait after a sweep that restored nothing: starts at the floor (the
-    /// original design, for a swap choice no member can serve — spike 13's
-    /// withdrawn-certificate case) and doubles per consecutive empty sweep, so
+    /// The wait after a sweep that restored nothing: starts at the floor and
+    /// doubles per consecutive empty sweep, so
     /// the rounds that hang on their own per-member timeouts stop recurring
     /// within the window, with jitter so a sick fleet does not sweep in
-    /// lockstep. On 1.13.11 an empty round is ~15/s of failed dials either way
-    /// (spike 14 pass K); the spacing buys time, it is not relief — the
+    /// lockstep. On 1.13.11 an empty round is ~15/s of failed dials either way;
+    /// the spacing buys time, it is not relief — the
     /// Client's CPU is relieved by construction, never by running this later.
     /// </summary>
     TimeSpan Spacing(int sweepsInARow)
