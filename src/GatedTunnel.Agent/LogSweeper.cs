@@ -13,9 +13,9 @@ public sealed class LogSweeper : BackgroundService
     private static readonly TimeSpan Interval = TimeSpan.FromHours(12);
 
     private readonly string logsDir;
-    private readonly Microsoft.Extensions.Logging.ILogger<LogSweeper> log;
+    private readonly ILogger<LogSweeper> log;
 
-    public LogSweeper(string logsDir, Microsoft.Extensions.Logging.ILogger<LogSweeper> log)
+    public LogSweeper(string logsDir, ILogger<LogSweeper> log)
     {
         this.logsDir = logsDir;
         this.log = log;

@@ -457,8 +457,8 @@ public sealed class TunnelManager : IDisposable
         // ReconnectDelayMin. The value is in milliseconds. With a 2 s minimum and a 60 s maximum,
         // failure 1 gives 2 s and failure 3 gives 8 s. Failure 6 would give 64 s and is capped at
         // 60 s, all before jitter.
-        var seconds = _opt.ReconnectDelayMin.TotalMilliseconds * Math.Pow(2, Math.Min(Math.Max(failures - 1, 0), 12));
-        var capped = TimeSpan.FromMilliseconds(Math.Min(seconds, _opt.ReconnectDelayMax.TotalMilliseconds));
+        var milliseconds = _opt.ReconnectDelayMin.TotalMilliseconds * Math.Pow(2, Math.Min(Math.Max(failures - 1, 0), 12));
+        var capped = TimeSpan.FromMilliseconds(Math.Min(milliseconds, _opt.ReconnectDelayMax.TotalMilliseconds));
         // Jitter, because a fleet that simply lost its exit at the same moment must not all come
         // back on the same second.
         return TimeSpan.FromMilliseconds(capped.TotalMilliseconds * (0.75 + Random.Shared.NextDouble() * 0.5));
@@ -558,8 +558,8 @@ public sealed class TunnelManager : IDisposable
         // Unlike the reconnect backoff, the exponent is the count itself, clamped at 10. A call
         // with 0 waits EnrolBackoffMin and a call with 3 waits eight times that, capped at
         // EnrolBackoffMax and then jittered by 0.75..1.25.
-        var seconds = _opt.EnrolBackoffMin.TotalMilliseconds * Math.Pow(2, Math.Min(failures, 10));
-        var capped = TimeSpan.FromMilliseconds(Math.Min(seconds, _opt.EnrolBackoffMax.TotalMilliseconds));
+        var milliseconds = _opt.EnrolBackoffMin.TotalMilliseconds * Math.Pow(2, Math.Min(failures, 10));
+        var capped = TimeSpan.FromMilliseconds(Math.Min(milliseconds, _opt.EnrolBackoffMax.TotalMilliseconds));
         return TimeSpan.FromMilliseconds(capped.TotalMilliseconds * (0.75 + Random.Shared.NextDouble() * 0.5));
     }
 
@@ -604,8 +604,8 @@ public sealed class TunnelManager : IDisposable
         // The count is incremented first, so the exponent is failures - 1. The first failure waits
         // RefreshBackoffMin and the fourth waits eight times that, before the cap and the
         // 0.75..1.25 jitter.
-        var seconds = _opt.RefreshBackoffMin.TotalMilliseconds * Math.Pow(2, Math.Min(_refreshFailures - 1, 12));
-        var capped = TimeSpan.FromMilliseconds(Math.Min(seconds, _opt.RefreshBackoffMax.TotalMilliseconds));
+        var milliseconds = _opt.RefreshBackoffMin.TotalMilliseconds * Math.Pow(2, Math.Min(_refreshFailures - 1, 12));
+        var capped = TimeSpan.FromMilliseconds(Math.Min(milliseconds, _opt.RefreshBackoffMax.TotalMilliseconds));
         var jittered = TimeSpan.FromMilliseconds(capped.TotalMilliseconds * (0.75 + Random.Shared.NextDouble() * 0.5));
 
         _nextRefreshAttempt = _now() + jittered;

@@ -5,7 +5,7 @@ namespace GatedTunnel.Agent;
 /// <summary>Tuning knobs for the tunnel lifecycle manager.</summary>
 public sealed class TunnelOptions
 {
-    /// <summary>How far before expiry a certificate is renewed.</summary>
+    /// <summary>How far before expiry the credential is renewed.</summary>
     public TimeSpan RenewalLead { get; init; } = TimeSpan.FromDays(7);
 
     /// <summary>Inbound config-refresh period while connected.</summary>
@@ -38,7 +38,7 @@ public sealed class TunnelOptions
     public int ReconnectMaxAttempts { get; init; } = 8;
     public TimeSpan ReconnectStableAfter { get; init; } = TimeSpan.FromMinutes(10);
 
-    /// <summary>Successive 404 join-ticket (server_gone) strikes before the identity is
+    /// <summary>Successive 404 strikes before the credential is
     /// declared dead. Three strikes, ten minutes apart, by default.</summary>
     public int GoneStrikes { get; init; } = 3;
     /// <summary>

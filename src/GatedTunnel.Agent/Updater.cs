@@ -183,7 +183,7 @@ public sealed class Updater : IUpdateStatus
             {
                 return;
             }
-            // Fail records LastError before the throw. State is forced to Idle even if something
+            // Fail records LastError before the throw. State is forced to Unavailable even if something
             // was staged earlier.
             if (_ownIdentity is null)
             {
@@ -288,7 +288,7 @@ public sealed class Updater : IUpdateStatus
             catch
             {
                 // Any failure, including cancellation, removes the partial file. Discard has
-                // already left State Idle with no Version.
+                // already left State Unavailable with no Version.
                 TryDelete(part);
                 throw;
             }
@@ -461,7 +461,7 @@ public sealed class Updater : IUpdateStatus
     }
 
     /// <summary>
-    /// Deletes both the staged and the partial file. Only Staged drops to Idle, so UpToDate and
+    /// Deletes both the staged and the partial file. Only Staged drops to Unavailable, so UpToDate and
     /// Applying are left to the caller.
     /// </summary>
     void Discard()

@@ -245,7 +245,7 @@ public partial class MainWindow : Window
 
     async void ConnectAnyway_Click(object sender, RoutedEventArgs e)
     {
-        // Acts only from Down. Any other state ignores the click.
+        // Acts only from Disconnected. Any other state ignores the click.
         if (_session.Status?.State == TunnelState.Disconnected)
         {
             await _session.RunAsync(Command.Connect);

@@ -52,7 +52,7 @@ public static class Presenter
 
         // The last element is the enrol action's label, shown only when not busy. Transitional
         // states disable the primary button whatever busy says.
-        var (headline, detail, tone, primary, primaryEnabled, ins) = s.State switch {
+        var (headline, detail, tone, primary, primaryEnabled, enrolAction) = s.State switch {
             TunnelState.NotEnrolled
                 => ("Setting up", "Preparing your access. This happens automatically and may take a moment.", Tone.Busy, "Connect", false, "Try again now"),
             TunnelState.Enrolling
@@ -81,8 +81,8 @@ public static class Presenter
         string? warning = null;
         var connectAnyway = false;
         if (otherVpn is not null) {
-            // Reconnecting is left out so its Disconnect button stays enabled. Stopped,
-            // Initialising and expired access get no warning.
+            // Reconnecting is left out so its Disconnect button stays enabled. NotEnrolled,
+            // Enrolling and AccessEnded get no warning.
             if (s.State == TunnelState.Disconnected && !s.Reconnecting) {
                 warning = $"Another VPN is running: {otherVpn}. VellaLio can't work while it is on. Turn {otherVpn} off, then connect.";
                 // Connect is disabled, and connecting anyway is offered only when nothing else is
@@ -103,7 +103,7 @@ public static class Presenter
         return new View(headline, detail, tone,
             primary,
             primaryEnabled,
-            ready ? ins : null,
+            ready ? enrolAction : null,
             error is null ? null : Plain(error),
             updateReady,
             ready && updateReady,
@@ -134,7 +134,7 @@ public static class Presenter
         if (l.Contains("sing-box") || l.Contains("reconnect") || l.Contains("no profile")) return "Couldn't connect. Retrying automatically.";
         // Network, enrolment and HTTP 4xx/5xx failures: say what happened rather
         // than echo HTTP at the user.
-        if (System.Text.RegularExpressions.Regex.IsMatch(l,
+        if (Regex.IsMatch(l,
             @"no machine host answered|timed out|did not answer|renewal|enrol|subscription|feed|download|rate|too many|expired|\b([45]\d\d)\b")
         ) return "Can't reach the service right now. Check your internet connection.";
         // "If it keeps happening" pairs with the Logs button in the window, so

@@ -8,7 +8,7 @@ public sealed class ServiceSession
     // failure another way (status marked Failed) reads as a failure within a few polls.
     private static readonly TimeSpan UpdatingGrace = TimeSpan.FromMinutes(5);
 
-    // Since the first time Mode == Applying reached this window.
+    // Since the first time Update == Applying reached this window.
     private DateTimeOffset? _applyingSeenAt;
 
     public Status? Status { get; private set; }
@@ -80,7 +80,7 @@ public sealed class ServiceSession
         {
             Status = r.Status;
             // The field carries the moment it was first seen, not the last time we looked:
-            // a fail-toward-applying spin is itself Mode == Applying, so refreshing the
+            // a fail-toward-applying spin is itself Update == Applying, so refreshing the
             // timestamp on every poll would keep the state true forever.
             _applyingSeenAt = r.Status.Update == UpdateState.Applying ? _applyingSeenAt ?? DateTimeOffset.UtcNow : null;
         }
